@@ -1,0 +1,852 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Windows;
+using System.Collections.Generic;
+using iTunesLib;
+using Pomme;
+using System.Data.SQLite;
+using System.Data;
+
+
+namespace PodLift
+{
+    /// <summary>
+    /// Represents a user's iPod library. Can locate and read a user's iTunes library on their iPod and represent the library as a
+    /// listing of tracks and playlists that can be manipulated
+    /// </summary>
+    public class MusicLibrary
+    {
+        public string iPodDrive
+        {
+            get { return ipodDrive; }
+        }
+        public string iPodName
+        {
+            get { return ipodName; }
+        }
+        public List<Playlist> PlaylistList
+        {
+            get { return playlistList; }
+        }
+
+        /// <summary>
+        /// Contains the name of the iPod drive
+        /// </summary>
+        protected string ipodDrive;
+
+        /// <summary>
+        /// The name of the iPod as stored in the iTunesDB file
+        /// </summary>
+        protected string ipodName;
+
+        protected const string ipoddbpath = "iPod_Control\\iTunes\\";
+        protected const string iphonedbpath = "iTunes_Control\\iTunes\\";
+        protected const string iphonedbpath_jbroken = "User\\Media\\iTunes_Control\\iTunes\\";
+        protected const string iphone_jbroken_basepath = "\\User\\Media";
+        protected const string itouch_old_jbroken = "var\\root\\media\\iTunes_Control\\iTunes\\";
+        protected const string itouch_old_jbroken_basepath = "var\\root\\media";
+        protected const string iphone_sqlLite_dir = "iTunes Library.itlp\\";
+        protected const string iphone_sqlLite_libraryfile = "Library.itdb";
+        protected const string iphone_sqlLite_locationsfile = "Locations.itdb";
+        protected const string ipod_dbname = "iTunesDB";
+        protected const string iphone_sqlLite_connection_string_base = "data source=\"";
+        protected const string iphone_sqlLite_connection_string_suffix = "\";read only=True";
+        protected const string EX_NO_IPOD_FOUND = "No iPod was found!";
+        protected const string EX_DB_FORMAT_UNKNOWN = "iPod database format not recognized!";
+        protected const string EX_TRACKNUM_OOR = "There are no more tracks to read!";
+        protected const string EX_IO_ERR = "There was an error accessing your iPod!";
+        protected List<Playlist> playlistList;
+        protected iDevice idev;
+
+        public MusicLibrary(iDevice idev)
+        {
+            this.idev = idev;
+            if (idev == null || idev.DeviceType == iDeviceType.Unknown)
+            {
+                throw new Exception(EX_NO_IPOD_FOUND);
+            }
+            ipodDrive = idev.DriveLetter;
+            if (isIpodOrOldiPhone())
+            {
+                loadOldStyleDB();
+
+            }
+            else if (isUpdatediPhone())
+            {
+                loadSQLiteDB();
+            }
+            else
+            {
+                throw new Exception(EX_NO_IPOD_FOUND);
+            }
+             
+        }
+
+        private void loadSQLiteDB()
+        {
+            try
+            {
+                iPhoneSQLiteDBLoader loader = new iPhoneSQLiteDBLoader(idev);
+                playlistList = loader.PlaylistList;
+                ipodName = loader.iPhoneName;
+            }
+            catch (SQLiteException)
+            {
+                try
+                {
+                    iPhoneSQLiteDBLoader300 loader = new iPhoneSQLiteDBLoader300(idev);
+                    playlistList = loader.PlaylistList;
+                    ipodName = loader.iPhoneName;
+                }
+                catch (SQLiteException)
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                
+            }
+        }
+
+
+        private bool isUpdatediPhone()
+        {
+            iFileInfo libraryFile;
+            string libraryFileLocation;
+            string driveLetter = idev.DriveLetter;
+            try
+            {
+                libraryFileLocation = driveLetter + @":\iTunes_Control\iTunes\iTunes Library.itlp\Library.itdb";
+                libraryFile = new iFileInfo(libraryFileLocation, idev);
+                if (!libraryFile.Exists)
+                {
+                    libraryFileLocation = driveLetter + @":\User\Media\iTunes_Control\iTunes\iTunes Library.itlp\Library.itdb";
+                    libraryFile = new iFileInfo(libraryFileLocation, idev);
+                    if (!libraryFile.Exists)
+                    {
+                        libraryFileLocation = driveLetter + @":\var\root\media\iTunes_Control\iTunes\iTunes Library.itlp\Library.itdb";
+                        libraryFile = new iFileInfo(libraryFileLocation, idev);
+                    }
+                }
+            }
+            catch
+            {
+                throw new Exception(EX_IO_ERR);
+            }
+            return libraryFile.Exists;
+        }
+
+        private void loadOldStyleDB()
+        {
+            playlistList = new List<Playlist>();
+            Playlist newPlaylist;
+            iTunesDBFile iTunesDBStream = new iTunesDBFile(idev);
+            ipodName = iTunesDBStream.getiPodName();
+
+            newPlaylist = iTunesDBStream.getMainLibrary();
+            playlistList.Add(newPlaylist);
+            for (int playlistCounter = 1; playlistCounter < iTunesDBStream.PlaylistCount; playlistCounter++)
+                {
+                newPlaylist = iTunesDBStream.readNextPlaylist(playlistList[0]);
+                playlistList.Add(newPlaylist);
+                }
+
+            iTunesDBStream.Close();
+        }
+        
+        private bool isIpodOrOldiPhone()
+        {
+            try
+            {
+                string driveLetter = idev.DriveLetter;
+                string libraryFileLocation = driveLetter + ":\\" + ipoddbpath + ipod_dbname;
+                iFileInfo libraryFile = new iFileInfo(libraryFileLocation, idev);
+                if (!libraryFile.Exists)
+                {
+                    libraryFileLocation = driveLetter + ":\\" + iphonedbpath + ipod_dbname;
+                    libraryFile = new iFileInfo(libraryFileLocation, idev);
+                    if (!libraryFile.Exists)
+                    {
+                        libraryFileLocation = driveLetter + ":\\" + iphonedbpath_jbroken + ipod_dbname;
+                        libraryFile = new iFileInfo(libraryFileLocation, idev);
+                        if (!libraryFile.Exists)
+                        {
+                            libraryFileLocation = driveLetter + ":\\" + itouch_old_jbroken + ipod_dbname;
+                            libraryFile = new iFileInfo(libraryFileLocation, idev);
+                        }
+                    }
+                }
+                return libraryFile.Exists && libraryFile.Length > 0;
+            }
+            catch
+            {
+                throw new Exception(EX_IO_ERR);
+            }
+        }
+
+        /// <summary>
+        /// Sends back the drive letter of the ipod
+        /// </summary>
+        /// <returns></returns>
+        public string findIpodDrive()
+        {           
+                return idev.DriveLetter;
+        }
+
+        public void testDump(string dumpfile)
+        {
+        }
+
+
+        protected class iTunesDBFile
+        {
+            public int TrackCount
+            {
+                get { return trackCount; }
+            }
+            public int PlaylistCount
+            {
+                get { return playlistCount; }
+            }
+            public int CurrentPlaylist
+            {
+                get { return currentPlaylist; }
+            }
+            public int CurrentTrack
+            {
+                get { return currentTrack; }
+            }
+            //how many tracks are in the database file?
+            protected int trackCount = -1;
+            //how many playlists are in the database file?
+            protected int playlistCount = -1;
+            protected string currentPlaylistName = "";
+            private iFileStream dbstream;
+            protected int currentTrack;
+            protected int currentPlaylist;
+            protected string devicebasepath = "";
+            private string ipodDrive;
+            
+            /// <summary>
+            /// Call to automatically find the iTunesDB file on the device
+            /// </summary>
+            public iTunesDBFile(iDevice idev)
+            {
+                if (idev == null || idev.DeviceType == iDeviceType.Unknown)
+                {
+                    throw new Exception(EX_NO_IPOD_FOUND);
+                }
+                devicebasepath = "";
+                ipodDrive = idev.DriveLetter;
+                iFileInfo dbFile;
+                string dbpath = ipodDrive + ":\\" + ipoddbpath;
+                dbFile = new iFileInfo(dbpath + ipod_dbname, idev);
+                if (!dbFile.Exists)
+                {
+                    dbpath = ipodDrive + ":\\" + iphonedbpath;
+                    dbFile = new iFileInfo(dbpath + ipod_dbname, idev);
+                    if (!dbFile.Exists)
+                    {
+                        dbpath = ipodDrive + ":\\" + iphonedbpath_jbroken;
+                        dbFile = new iFileInfo(dbpath + ipod_dbname, idev);
+                        devicebasepath = iphone_jbroken_basepath;
+                        if (!dbFile.Exists)
+                        {
+                            dbpath = ipodDrive + ":\\" + itouch_old_jbroken;
+                            dbFile = new iFileInfo(dbpath + ipod_dbname, idev);
+                            devicebasepath = itouch_old_jbroken_basepath;
+                            if (!dbFile.Exists)
+                            {
+                                throw new Exception(EX_NO_IPOD_FOUND);
+                            }
+                        }
+                    }
+                }
+                dbstream = new iFileStream(dbpath + ipod_dbname, idev, FileAccess.Read, FileShare.Read);
+                playlistCount = getPlaylistCount();
+            }
+
+            public void Close()
+            {
+                dbstream.Close();
+            }
+
+            protected string readHeaderID()
+            {
+                byte[] meaningless = new byte[4];
+                dbstream.Read(meaningless, 0, 4);
+
+                return Encoding.Default.GetString(meaningless, 0, 4);
+            }
+
+            protected int readLEShort()
+            {
+                int value = 0;
+                byte[] meaningless = new byte[4];
+                dbstream.Read(meaningless, 0, 4);
+
+                for (int decCount = 1; decCount >= 0; decCount--)
+                {
+                    value *= 256;
+                    value += meaningless[decCount];
+                }
+                return value;
+            }
+            protected int readLEInt()
+            {
+                int value = 0;
+                byte[] meaningless = new byte[4];
+                dbstream.Read(meaningless, 0, 4);
+
+                for (int decCount = 3; decCount >= 0; decCount--)
+                {
+                    value *= 256;
+                    value += meaningless[decCount];
+                }
+                return value;
+            }
+
+            protected long readLELong()
+            {
+                long value = 0;
+                byte[] meaningless = new byte[8];
+                dbstream.Read(meaningless, 0, 8);
+
+                for (int decCount = 7; decCount >= 0; decCount--)
+                {
+                    value *= 256;
+                    value += meaningless[decCount];
+                }
+                return value;
+            }
+
+            private byte[] readBytes(int length)
+            {
+                if (length < 0 || length > dbstream.Length - dbstream.Position)
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                byte[] buffer = new byte[length];
+                dbstream.Read(buffer, 0, length);
+                return buffer;
+            }
+            
+            protected void findFirstmhsd()
+            {
+                dbstream.Seek(0, SeekOrigin.Begin);
+
+                if (readHeaderID() != "mhbd")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                int memoryOffset = readLEInt() - 8;
+
+                dbstream.Seek(memoryOffset, SeekOrigin.Current);
+                long curPos = dbstream.Position;
+
+                if (readHeaderID() != "mhsd")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                dbstream.Seek(-4, SeekOrigin.Current);
+            }
+
+            private mhsdInfo getmhsdInfo()
+            {
+                mhsdInfo tmhsdInfo;
+
+                tmhsdInfo.offset = dbstream.Position;
+
+                if( readHeaderID() != "mhsd")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                tmhsdInfo.headerLength = readLEInt();
+                tmhsdInfo.totalLength = readLEInt();
+                tmhsdInfo.type = readLEInt();
+
+                dbstream.Seek(-16, SeekOrigin.Current);
+                return tmhsdInfo;
+            }
+
+            private struct mhsdInfo
+            {
+                public long offset;
+                public int headerLength;
+                public int totalLength;
+                public int type;
+            }
+            
+            private mhltInfo getmhltInfo()
+            {
+                if (readHeaderID() != "mhlt")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                mhltInfo tmhltInfo;
+
+                tmhltInfo.headerLength = readLEInt();
+                tmhltInfo.trackCount = readLEInt();
+                dbstream.Seek(-12, SeekOrigin.Current);
+                return tmhltInfo;
+            }
+
+            private struct mhltInfo
+            {
+                public int headerLength;
+                public int trackCount;
+            }
+            
+
+
+            /// <summary>
+            /// Reads a track in the library, stores in it a struct, and returns that struct
+            /// </summary>
+            /// <returns></returns>
+            public Track readTrack()
+            {
+
+                int tempHeaderLength;
+                //used to seek to next track
+                long totalTrackHeaderLength;
+                int subsections;
+               
+                Track newTrack = new Track();
+
+                long headerStart = dbstream.Position;
+
+                if (currentTrack <= trackCount)
+                {
+
+                if (readHeaderID() != "mhit")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                tempHeaderLength = readLEInt();
+                totalTrackHeaderLength = headerStart + readLEInt();
+                subsections = readLEInt();
+                newTrack.trackID = readLEInt();
+
+                dbstream.Position = headerStart + 24;
+                newTrack.fileType = readLEInt();
+                dbstream.Position = headerStart + 30;
+                newTrack.isCompilation = (dbstream.ReadByte() == 1);
+                newTrack.rating = dbstream.ReadByte();
+                dbstream.Position = headerStart + 36;
+                newTrack.fileSize = readLEInt();
+                newTrack.trackLength = readLEInt();
+                newTrack.trackNum = readLEInt();
+                newTrack.totalTracks = readLEInt();
+                newTrack.year = readLEInt();
+                newTrack.bitRate = readLEInt();
+                newTrack.sampleRate = readLEInt();
+                newTrack.volume = readLEInt();
+                newTrack.startTime = readLEInt();
+                newTrack.stopTime = readLEInt();
+                newTrack.soundCheckVal = readLEInt();
+                newTrack.playCount = readLEInt() + readLEInt();
+                
+                dbstream.Position = headerStart + 92;
+                newTrack.discNumber = readLEInt();
+                newTrack.totalDiscs = readLEInt();
+                newTrack.userid = readLEInt();
+
+                dbstream.Position = headerStart + 122;
+                newTrack.bpm = readLEShort();
+                dbstream.Position = headerStart + 146;
+                newTrack.isExplicit = (readLEShort() == 1);
+                dbstream.Position = headerStart + 177;
+                newTrack.isMovie = (dbstream.ReadByte() == 1);
+                dbstream.Position = headerStart + 184;
+                newTrack.preGap = readLEInt();
+                newTrack.sampleCount = readLELong();
+                dbstream.Position = headerStart + 200;
+                newTrack.postGap = readLEInt();
+                dbstream.Position = headerStart + 208;
+                newTrack.mediaType = readLEInt();
+                newTrack.seasonNo = readLEInt();
+                newTrack.episodeNo = readLEInt();
+                dbstream.Position = headerStart + 248;
+                newTrack.gaplessData = readLEInt();
+                dbstream.Position = headerStart + 256;
+                newTrack.isGapless = (readLEShort() == 1);
+                newTrack.isGaplessAlbum = (readLEShort() == 1);
+
+                dbstream.Position = headerStart + tempHeaderLength;
+                for (int subsection = 0; subsection < subsections; subsection++)
+                    {
+                        long sectionStart = dbstream.Position;
+
+                        if (readHeaderID() != "mhod")
+                        {
+                            throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                        }
+                        readLEInt();
+                        int sectionInfoLength = readLEInt();
+                        int sectionType = readLEInt();
+
+                        if (sectionType <= 31 && sectionType != 15 && sectionType != 16 && sectionType != 17)
+                        {
+                            dbstream.Position = sectionStart + 28;
+                            int sectionLength = readLEInt();
+
+                            dbstream.Position = sectionStart + 40;
+                            byte[] stringInfoByteArray = readBytes(sectionLength);
+                            string sectionString = Encoding.Unicode.GetString(stringInfoByteArray);
+                
+                        switch(sectionType)
+                            {
+                            case 1:
+                                newTrack.title = sectionString;
+                                break;
+                            case 2:
+                                if (sectionString.StartsWith(":Purchases:"))
+                                {
+                                    newTrack.purchased = true;
+                                }
+                                else
+                                {
+                                    newTrack.purchased = false;
+                                }
+                                newTrack.path = ipodDrive + ":" + devicebasepath + sectionString.Replace(':', '\\');
+                                break;
+                            case 3:
+                                newTrack.album = sectionString;
+                                break;
+                            case 4:
+                                newTrack.artist = sectionString;
+                                break;
+                            case 5:
+                                newTrack.genre = sectionString;
+                                break;
+                            case 6:
+                                newTrack.fileTypeStr = sectionString;
+                                break;
+                            case 7:
+                                newTrack.EQSetting = sectionString;
+                                break;
+                            case 8:
+                                newTrack.comment = sectionString;
+                                break;
+                            case 12:
+                                newTrack.composer = sectionString;
+                                break;
+                            case 14:
+                                newTrack.description = sectionString;
+                                break;
+                            case 18:
+                                newTrack.subtitle = sectionString;
+                                break;
+                            case 19:
+                                newTrack.show = sectionString;
+                                break;
+                            case 20:
+                                newTrack.episode = sectionString;
+                                break;
+                            case 21:
+                                newTrack.network = sectionString;
+                                break;
+                            case 22:
+                                 newTrack.albumArtist = sectionString;
+                                 break;
+                            case 23:
+                                newTrack.artistSortable = sectionString;
+                                break;
+                            case 24:
+                                newTrack.keyWords = sectionString;
+                                break;
+                            case 27:
+                                newTrack.titleSortable = sectionString;
+                                break;
+                            case 28:
+                                newTrack.albumSortable = sectionString;
+                                break;
+                            case 29:
+                                newTrack.albumArtistSortable = sectionString;
+                                break;
+                            case 30:
+                                newTrack.composerSortable = sectionString;
+                                break;
+                            case 31:
+                                newTrack.showSortable = sectionString;
+                                break;
+                            default:
+                                
+                                break;
+                            }
+                        }
+                        //some track headers aren't followed by a payload. in this case the new mhod follows
+                        //straight away
+                        dbstream.Position = (sectionStart + sectionInfoLength);
+                        
+                    }
+                //skip to the next track header if you aren't already there from just reading the track
+                dbstream.Seek(totalTrackHeaderLength, SeekOrigin.Begin);
+                currentTrack++;
+                }
+                else
+                {
+                    throw new Exception(EX_TRACKNUM_OOR);
+                }
+
+                return newTrack;
+            }
+             
+            protected int getPlaylistCount()
+            {
+                int skipCounter = 0;
+                int skipLength = 0;
+                int playlistCount = 0;
+                int tempOffset = 0;
+                
+                
+                dbstream.Seek(0, SeekOrigin.Begin);
+                string foundHeader;
+                if ((foundHeader = readHeaderID()) != "mhbd")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                skipLength = readLEInt() - 8;
+                dbstream.Seek(skipLength, SeekOrigin.Current);
+                int skipCounter2 = 0;
+                do
+                {
+                    string nextHeader;
+                    if ((nextHeader = readHeaderID()) != "mhsd")
+                    {
+                        throw new Exception("iPod database format not recognized! didn't get far - " + foundHeader + " " + tempOffset);
+                    }
+
+                    skipLength = readLEInt() - 16;
+                    tempOffset = readLEInt() - 16;
+                    skipCounter2 = readLEInt();
+                    if (skipCounter2 != 2)
+                    {
+                        if (tempOffset <= 0)
+                        {
+                            throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                        }
+                        dbstream.Seek(tempOffset, SeekOrigin.Current);
+                    }
+                    foundHeader = nextHeader;
+
+                } while (skipCounter2 != 2);
+
+                dbstream.Seek(skipLength, SeekOrigin.Current);
+
+
+                if (readHeaderID() != "mhlp")
+                {
+                    throw new Exception("iPod database format not recognized! Playcount 1");
+                }
+                
+                readLEInt();
+                playlistCount = readLEInt();
+
+                dbstream.Seek(0, SeekOrigin.Begin);
+                currentPlaylist = 0;
+                return playlistCount;
+            }
+
+            //this will get a playlist by index, starting at the first one
+            //remember indexes start at zero
+            //best way to use this would be to find the playlist size then read all consecutive playlists
+            protected void findPlaylist(int index)
+            {
+                dbstream.Seek(0,SeekOrigin.Begin);
+
+                if (readHeaderID() != "mhbd")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                int skipLength = readLEInt() - 8;
+                dbstream.Seek(skipLength, SeekOrigin.Current);
+                int skipCounter2;
+                int tempOffset;
+                do
+                {
+                    if(readHeaderID() != "mhsd")
+                    {
+                        throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                    }
+                   
+                    skipLength = readLEInt() -16;
+                    tempOffset = readLEInt()-16;
+                    skipCounter2 = readLEInt();
+                    if (skipCounter2 != 2)
+                    {
+                        if (tempOffset <= 0)
+                        {
+                            throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                        }
+                        dbstream.Seek(tempOffset, SeekOrigin.Current);
+                    }
+                    
+                } while (skipCounter2 != 2);
+                
+                dbstream.Seek(skipLength, SeekOrigin.Current);
+                if (readHeaderID() != "mhlp")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                skipLength = readLEInt() - 12;
+                int playlistCount = readLEInt();
+
+                dbstream.Seek(skipLength, SeekOrigin.Current);
+                if (index > playlistCount-1)
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+
+                for (int skipCounter = 0; skipCounter < index; skipCounter++)
+                {
+                    if (readHeaderID() != "mhyp")
+                    {
+                        throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                    }
+                    readLEInt();
+                    skipLength = readLEInt() - 12;
+                    dbstream.Seek(skipLength, SeekOrigin.Current);
+                }
+
+                if (readHeaderID() != "mhyp")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+
+                skipLength = readLEInt() - 20;
+                tempOffset = readLEInt() - 20;
+                int subsections = readLEInt();
+                trackCount = readLEInt();
+
+                dbstream.Seek(skipLength, SeekOrigin.Current);
+                for (int subsection = 0; subsection < subsections; subsection++)
+                    {
+                        long sectionStart = dbstream.Position;
+
+                        if (readHeaderID() != "mhod")
+                        {
+                            throw new Exception("iPod database format not recognized! Playcount 4");
+                        }
+                        readLEInt();
+                        int sectionInfoLength = readLEInt();
+                        int sectionType = readLEInt();
+
+                        if(sectionType == 1)
+                        {
+                            dbstream.Position = sectionStart + 28;
+                            int stringInfoLength = readLEInt();
+
+                            dbstream.Position = sectionStart + 40;
+                            byte[] stringInfoByteArray = readBytes(stringInfoLength);
+                            string sectionString = Encoding.Unicode.GetString(stringInfoByteArray);
+                            currentPlaylistName = sectionString;
+                        }
+
+                        //some track headers aren't followed by a payload. in this case the new mhod follows
+                        //straight away
+                        dbstream.Position = (sectionStart + sectionInfoLength);
+                    }
+            }
+
+            private int readTrackID()
+            {
+                int trackID, playlistHeaderLength;
+                long sectionStart = dbstream.Position;
+
+                if (readHeaderID() != "mhip")
+                {
+                    throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                }
+                readLEInt();
+                playlistHeaderLength = readLEInt();
+
+                dbstream.Position = sectionStart + 24;
+                trackID = readLEInt();
+                dbstream.Position = sectionStart+playlistHeaderLength;
+                return trackID;
+            }
+
+            /// <summary>
+            /// Reads the next playlist and resolves its tracks against the main library
+            /// </summary>
+            /// <param name="mainLibrary"></param>
+            /// <returns></returns>
+            public Playlist readNextPlaylist(Playlist mainLibrary)
+            {
+                List<Track> newTrackList = new List<Track>();
+                Playlist newPlaylist = new Playlist();
+                Track TargetTrack;
+                int itemPosition;
+
+                //here we're comparing this to our main library playlist's tracklist
+                //then we just add the track from the track's position in the other list
+                
+                TrackComparer comp = new TrackComparer();
+
+                currentPlaylist++;
+                findPlaylist(currentPlaylist);
+
+                Track newTrack = new Track();
+                for (int trackCount = 0; trackCount < this.trackCount; trackCount++)
+                {
+                         newTrack.trackID = readTrackID();
+                        itemPosition = mainLibrary.trackList.BinarySearch(newTrack, comp);
+
+                        if (itemPosition >= 0)
+                        {
+                            TargetTrack = mainLibrary.trackList[itemPosition];
+                            newTrackList.Add(TargetTrack);
+                        }
+                }
+
+                newPlaylist.name = currentPlaylistName;
+                newPlaylist.trackList = newTrackList;
+
+                return newPlaylist;
+            }
+
+            public Playlist getMainLibrary()
+            {
+                Track newTrack;
+                List<Track> newTrackList = new List<Track>();
+                Playlist newPlaylist = new Playlist();
+
+                currentPlaylist=0;
+                findFirstmhsd();
+                do
+                {
+                    mhsdInfo info = getmhsdInfo();
+                    if (info.totalLength <= 0)
+                    {
+                        throw new Exception(EX_DB_FORMAT_UNKNOWN);
+                    }
+
+                    if (info.type == 1 || info.type == 1 + 5)
+                    {
+                        dbstream.Seek(info.offset + info.headerLength, SeekOrigin.Begin);
+                        mhltInfo trackListing = getmhltInfo();
+                        dbstream.Seek(trackListing.headerLength, SeekOrigin.Current);
+                        for (int tracksFound = 0; tracksFound < trackListing.trackCount; tracksFound++)
+                        {
+                            newTrack = readTrack();
+                            newTrackList.Add(newTrack);
+                        }
+                    }
+                    dbstream.Seek(info.offset + info.totalLength, SeekOrigin.Begin);
+                } while (dbstream.Position < dbstream.Length);
+                trackCount = newTrackList.Count;
+                newPlaylist.name = "Library";
+                newPlaylist.trackList = newTrackList;
+                return newPlaylist;
+            }
+
+
+            public string getiPodName()
+            {
+                findPlaylist(0);
+                return currentPlaylistName;
+            }
+           
+        }
+    }
+}
