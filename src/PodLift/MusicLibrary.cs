@@ -45,7 +45,7 @@ namespace PodLift
         protected const string iphonedbpath_jbroken = "User\\Media\\iTunes_Control\\iTunes\\";
         protected const string iphone_jbroken_basepath = "\\User\\Media";
         protected const string itouch_old_jbroken = "var\\root\\media\\iTunes_Control\\iTunes\\";
-        protected const string itouch_old_jbroken_basepath = "var\\root\\media";
+        protected const string itouch_old_jbroken_basepath = "\\var\\root\\media";
         protected const string iphone_sqlLite_dir = "iTunes Library.itlp\\";
         protected const string iphone_sqlLite_libraryfile = "Library.itdb";
         protected const string iphone_sqlLite_locationsfile = "Locations.itdb";
@@ -847,6 +847,181 @@ namespace PodLift
                 return currentPlaylistName;
             }
            
+        }
+
+        /// <summary>
+        /// Reads an iPhone's SQLite library, Library.itdb with Locations.itdb, into playlists
+        /// </summary>
+        protected class iPhoneSQLiteDBLoader
+        {
+            public List<Playlist> PlaylistList
+            {
+                get { return playlistList; }
+            }
+            public string iPhoneName
+            {
+                get { return iphoneName; }
+            }
+            protected List<Playlist> playlistList = new List<Playlist>();
+            protected string iphoneName;
+
+            //{0} and {1} take the genre and file type columns and their joins, where the database has them
+            protected const string trackQuery = "SELECT item.pid, item.title, item.artist, item.album, item.track_number, item.year, item.media_kind, "
+                + "base_location.path, location.location{0} FROM item "
+                + "JOIN loc.location ON location.item_pid = item.pid AND location.sub_id = @subID "
+                + "JOIN loc.base_location ON base_location.id = location.base_location_id{1} ORDER BY item.pid";
+
+            public iPhoneSQLiteDBLoader(iDevice idev)
+                : this(idev, ", genre_map.genre, location_kind_map.kind",
+                    " LEFT JOIN genre_map ON genre_map.id = item.genre_id LEFT JOIN location_kind_map ON location_kind_map.id = location.kind_id")
+            {
+            }
+
+            protected iPhoneSQLiteDBLoader(iDevice idev, string genreAndKindColumns, string genreAndKindJoins)
+            {
+                string devicebasepath = "";
+                string dbpath = idev.DriveLetter + ":\\" + iphonedbpath + iphone_sqlLite_dir;
+                if (!new iFileInfo(dbpath + iphone_sqlLite_libraryfile, idev).Exists)
+                {
+                    dbpath = idev.DriveLetter + ":\\" + iphonedbpath_jbroken + iphone_sqlLite_dir;
+                    devicebasepath = iphone_jbroken_basepath;
+                    if (!new iFileInfo(dbpath + iphone_sqlLite_libraryfile, idev).Exists)
+                    {
+                        dbpath = idev.DriveLetter + ":\\" + itouch_old_jbroken + iphone_sqlLite_dir;
+                        devicebasepath = itouch_old_jbroken_basepath;
+                    }
+                }
+                //the device's files aren't on a drive, so SQLite reads local copies
+                string libraryFile = copyToTempFile(dbpath + iphone_sqlLite_libraryfile, idev);
+                string locationsFile = copyToTempFile(dbpath + iphone_sqlLite_locationsfile, idev);
+                try
+                {
+                    using (SQLiteConnection connection = new SQLiteConnection(iphone_sqlLite_connection_string_base + libraryFile + iphone_sqlLite_connection_string_suffix))
+                    {
+                        connection.Open();
+                        using (SQLiteCommand attach = new SQLiteCommand("ATTACH DATABASE @locations AS loc", connection))
+                        {
+                            attach.Parameters.AddWithValue("@locations", locationsFile);
+                            attach.ExecuteNonQuery();
+                        }
+                        Playlist library = readLibrary(connection, idev.DriveLetter + ":" + devicebasepath + "\\",
+                            string.Format(trackQuery, genreAndKindColumns, genreAndKindJoins));
+                        playlistList.Add(library);
+                        readPlaylists(connection, library.trackList);
+                    }
+                }
+                finally
+                {
+                    File.Delete(libraryFile);
+                    File.Delete(locationsFile);
+                }
+            }
+
+            private static string copyToTempFile(string path, iDevice idev)
+            {
+                string tempFile = Path.GetTempFileName();
+                using (iFileStream source = new iFileStream(path, idev, FileAccess.Read, FileShare.Read))
+                using (FileStream target = new FileStream(tempFile, FileMode.Create))
+                {
+                    source.CopyTo(target);
+                }
+                return tempFile;
+            }
+
+            private static int? readInt(SQLiteDataReader reader, int column)
+            {
+                return reader.IsDBNull(column) ? (int?)null : reader.GetInt32(column);
+            }
+
+            /// <summary>
+            /// Reads every track into the "Library" playlist, and the device's name
+            /// </summary>
+            private Playlist readLibrary(SQLiteConnection connection, string trackPathBase, string query)
+            {
+                Playlist library = new Playlist();
+                library.name = "Library";
+                library.trackList = new List<Track>();
+                using (SQLiteCommand command = new SQLiteCommand(query, connection))
+                {
+                    command.Parameters.AddWithValue("@subID", 0);
+                    using (SQLiteDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            Track newTrack = new Track();
+                            newTrack.trackID = reader.GetInt64(0);
+                            newTrack.title = reader[1] as string;
+                            newTrack.artist = reader[2] as string;
+                            newTrack.album = reader[3] as string;
+                            newTrack.trackNum = readInt(reader, 4);
+                            newTrack.year = readInt(reader, 5);
+                            newTrack.mediaType = readInt(reader, 6);
+                            newTrack.path = trackPathBase + (reader.GetString(7) + "\\" + reader.GetString(8)).Replace('/', '\\');
+                            if (reader.FieldCount > 9)
+                            {
+                                newTrack.genre = reader[9] as string;
+                                newTrack.fileTypeStr = reader[10] as string;
+                            }
+                            library.trackList.Add(newTrack);
+                        }
+                    }
+                }
+                using (SQLiteCommand command = new SQLiteCommand("SELECT container.name FROM container JOIN db_info ON container.pid = db_info.primary_container_pid", connection))
+                {
+                    iphoneName = command.ExecuteScalar() as string;
+                }
+                return library;
+            }
+
+            /// <summary>
+            /// Reads every container but the whole library as a playlist, its tracks in their order
+            /// </summary>
+            private void readPlaylists(SQLiteConnection connection, List<Track> trackList)
+            {
+                Dictionary<long, Track> tracks = new Dictionary<long, Track>();
+                foreach (Track track in trackList)
+                {
+                    tracks[track.trackID.Value] = track;
+                }
+                using (SQLiteCommand command = new SQLiteCommand("SELECT container.pid, container.name FROM container, db_info WHERE container.pid <> db_info.primary_container_pid ORDER BY container.pid", connection))
+                using (SQLiteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        Playlist newPlaylist = new Playlist();
+                        newPlaylist.name = reader[1] as string;
+                        newPlaylist.trackList = new List<Track>();
+                        using (SQLiteCommand items = new SQLiteCommand("SELECT item_pid FROM item_to_container WHERE container_pid = @containerPid ORDER BY physical_order", connection))
+                        {
+                            items.Parameters.AddWithValue("@containerPid", reader.GetInt64(0));
+                            using (SQLiteDataReader itemReader = items.ExecuteReader())
+                            {
+                                Track track;
+                                while (itemReader.Read())
+                                {
+                                    if (tracks.TryGetValue(itemReader.GetInt64(0), out track))
+                                    {
+                                        newPlaylist.trackList.Add(track);
+                                    }
+                                }
+                            }
+                        }
+                        playlistList.Add(newPlaylist);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads an older iPhone library, which has no genre_map or location_kind_map: genre and
+        /// file type stay unset
+        /// </summary>
+        protected class iPhoneSQLiteDBLoader300 : iPhoneSQLiteDBLoader
+        {
+            public iPhoneSQLiteDBLoader300(iDevice idev)
+                : base(idev, "", "")
+            {
+            }
         }
     }
 }
