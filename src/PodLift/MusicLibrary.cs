@@ -196,6 +196,80 @@ namespace PodLift
         {
         }
 
+        /// <summary>
+        /// Copies the tracks off the device and adds them to iTunes, as the settings say
+        /// </summary>
+        /// <returns>the file names of the duplicates that were skipped</returns>
+        public List<string> transferTracks(List<Track> tracks, TransferSettings settings, bool warnDuplicates)
+        {
+            List<string> duplicates = new List<string>();
+            foreach (Track track in tracks)
+            {
+                string file = track.path;
+                if (settings.copyFiles)
+                {
+                    string folder = settings.destination;
+                    if (settings.createDirectories)
+                    {
+                        folder = Path.Combine(folder, cleanFileName(track.artist), cleanFileName(track.album));
+                        Directory.CreateDirectory(folder);
+                    }
+                    file = Path.Combine(folder, makeFileName(track, settings.fileNameFields) + Path.GetExtension(track.path));
+                    if (warnDuplicates && File.Exists(file))
+                    {
+                        duplicates.Add(Path.GetFileName(file));
+                        continue;
+                    }
+                    using (iFileStream source = new iFileStream(track.path, idev, FileAccess.Read, FileShare.Read))
+                    using (FileStream target = new FileStream(file, FileMode.Create))
+                    {
+                        source.CopyTo(target);
+                    }
+                    track.copied = true;
+                }
+                if (settings.addToiTunes)
+                {
+                    track.iTrack = ((IITLibraryPlaylist)settings.destinationPlaylist).AddFile(file).Tracks[1];
+                }
+            }
+            return duplicates;
+        }
+
+        /// <summary>
+        /// Joins the chosen fields in the settings dialog's order
+        /// </summary>
+        private static string makeFileName(Track track, FileNameFields fields)
+        {
+            List<string> parts = new List<string>();
+            if (fields.TrackNum)
+            {
+                parts.Add(track.TrackNum.ToString("00"));
+            }
+            if (fields.Artist)
+            {
+                parts.Add(track.artist);
+            }
+            if (fields.Album)
+            {
+                parts.Add(track.album);
+            }
+            if (fields.Title)
+            {
+                parts.Add(track.title);
+            }
+            return cleanFileName(string.Join(" - ", parts));
+        }
+
+        private static string cleanFileName(string name)
+        {
+            name = name ?? "";
+            foreach (char invalid in Path.GetInvalidFileNameChars())
+            {
+                name = name.Replace(invalid, '_');
+            }
+            return name;
+        }
+
 
         protected class iTunesDBFile
         {
