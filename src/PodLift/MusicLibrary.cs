@@ -192,8 +192,21 @@ namespace PodLift
                 return idev.DriveLetter;
         }
 
+        /// <summary>
+        /// Writes the library's playlists, each followed by its tracks, to a text file
+        /// </summary>
         public void testDump(string dumpfile)
         {
+            StreamWriter writer = new StreamWriter(dumpfile);
+            foreach (Playlist playlist in playlistList)
+            {
+                writer.WriteLine(playlist.name);
+                foreach (Track track in playlist.trackList)
+                {
+                    writer.WriteLine("\t" + track.TrackNum + "\t" + track.artist + "\t" + track.album + "\t" + track.title + "\t" + track.path);
+                }
+            }
+            writer.Close();
         }
 
         /// <summary>

@@ -279,11 +279,11 @@ namespace PodLift
 
 		private void browseButton_Click(object sender, System.EventArgs e)
 		{
-			// The dialog opens at the saved destination, not at the box text. A cancelled dialog
-			// leaves SelectedPath unchanged, so the box gets that destination.
-			folderBrowserDialog.SelectedPath = destination;
-			folderBrowserDialog.ShowDialog();
-			pathBox.Text = folderBrowserDialog.SelectedPath;
+			// The dialog opens at the path in the box. A cancelled dialog leaves the box as it was.
+			folderBrowserDialog.SelectedPath = pathBox.Text;
+			if(folderBrowserDialog.ShowDialog() == DialogResult.OK){
+				pathBox.Text = folderBrowserDialog.SelectedPath;
+			}
 		}
 
 		private void cancelButton_Click(object sender, System.EventArgs e)
@@ -329,15 +329,9 @@ namespace PodLift
 			Close();
 		}
 		private void resetControls(object sender, EventArgs e){
-			// Runs whenever the form is shown or hidden. It puts the path and mode back to the
-			// last saved values, so unsaved edits to them are dropped.
-			pathBox.Text = destination;
-			pathBox.Text = destination;
-			iPodCopyOnlyRadioButton.Checked = !addToiTunes;
-			// The two flags map onto the three radios. addToiTunes false means copy only.
-			// true/true means copy and add. true/false means iTunes alone.
-			iPodCopyRadioButton.Checked = addToiTunes && copyFiles;
-			iTunesRadioButton.Checked = addToiTunes && !copyFiles;
+			// Runs whenever the form is shown or hidden. It puts every control back to the last
+			// saved values, so all unsaved edits are dropped.
+			updateControls();
 		}
 		private void setDefaults(){
 			copyFiles = true;
@@ -361,6 +355,8 @@ namespace PodLift
 		private void updateControls(){
 			pathBox.Text = destination;
 			iPodCopyOnlyRadioButton.Checked = !addToiTunes;
+			// The two flags map onto the three radios. addToiTunes false means copy only.
+			// true/true means copy and add. true/false means iTunes alone.
 			iPodCopyRadioButton.Checked = addToiTunes && copyFiles;
 			iTunesRadioButton.Checked = addToiTunes && !copyFiles;
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -86,6 +87,25 @@ namespace PodLift.Tests
                 device.Write("iTunes_Control/iTunes/iTunes Library.itlp/Library.itdb", new byte[4096]);
                 device.Write("iTunes_Control/iTunes/iTunes Library.itlp/Locations.itdb", new byte[4096]);
                 Assert.Equal("iPod database format not recognized!", Assert.Throws<Exception>(() => device.Load()).Message);
+            }
+        }
+
+        [Fact]
+        public void DumpsTheLibrary()
+        {
+            using (TestDevice device = TestDevice.iPod())
+            {
+                string dump = Path.Combine(device.Root, "dump.txt");
+                device.Load().testDump(dump);
+
+                Assert.Equal(new[] {
+                    "Library",
+                    "\t1\tArtist A\tAlbum X\tOne\tE:\\iPod_Control\\Music\\F00\\ONE.mp3",
+                    "\t2\tArtist A\tAlbum X\tTwo\tE:\\iPod_Control\\Music\\F01\\TWO.m4a",
+                    "\t3\tArtist B\tAlbum Y\tAC/DC\tE:\\iPod_Control\\Music\\F00\\THREE.mp3",
+                    "Favourites",
+                    "\t3\tArtist B\tAlbum Y\tAC/DC\tE:\\iPod_Control\\Music\\F00\\THREE.mp3",
+                    "\t1\tArtist A\tAlbum X\tOne\tE:\\iPod_Control\\Music\\F00\\ONE.mp3" }, File.ReadAllLines(dump));
             }
         }
     }
