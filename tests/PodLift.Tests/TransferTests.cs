@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using iTunesLib;
@@ -5,9 +6,27 @@ using Xunit;
 
 namespace PodLift.Tests
 {
-    public class TransferTests
+    /// <summary>
+    /// Each test transfers tracks off a test iPod into its Music folder
+    /// </summary>
+    public class TransferTests : IDisposable
     {
-        static TransferSettings Settings(string destination, bool copyFiles, bool addToiTunes)
+        TestDevice device = TestDevice.iPod();
+        MusicLibrary library;
+        string destination;
+
+        public TransferTests()
+        {
+            library = device.Load();
+            destination = Directory.CreateDirectory(Path.Combine(device.Root, "Music")).FullName;
+        }
+
+        public void Dispose()
+        {
+            device.Dispose();
+        }
+
+        TransferSettings Settings(bool copyFiles, bool addToiTunes)
         {
             TransferSettings settings = new TransferSettings();
             settings.copyFiles = copyFiles;
@@ -30,83 +49,62 @@ namespace PodLift.Tests
         [Fact]
         public void CopiesTheChosenTracksAndAddsThemToiTunes()
         {
-            using (TestDevice device = TestDevice.iPod())
-            {
-                MusicLibrary library = device.Load();
-                List<Track> tracks = library.PlaylistList[0].trackList.GetRange(0, 2);
-                string destination = Directory.CreateDirectory(Path.Combine(device.Root, "Music")).FullName;
+            List<Track> tracks = library.PlaylistList[0].trackList.GetRange(0, 2);
 
-                Assert.Empty(library.transferTracks(tracks, Settings(destination, true, true), true));
+            Assert.Empty(library.transferTracks(tracks, Settings(true, true), true));
 
-                string one = Path.Combine(destination, "Artist A", "Album X", "01 - One.mp3");
-                string two = Path.Combine(destination, "Artist A", "Album X", "02 - Two.m4a");
-                Assert.Equal("one", File.ReadAllText(one));
-                Assert.Equal("two", File.ReadAllText(two));
-                Assert.True(tracks[0].copied && tracks[1].copied);
-                Assert.Equal(one, Location(tracks[0]));
-                Assert.Equal(two, Location(tracks[1]));
-            }
+            string one = Path.Combine(destination, "Artist A", "Album X", "01 - One.mp3");
+            string two = Path.Combine(destination, "Artist A", "Album X", "02 - Two.m4a");
+            Assert.Equal("one", File.ReadAllText(one));
+            Assert.Equal("two", File.ReadAllText(two));
+            Assert.True(tracks[0].copied && tracks[1].copied);
+            Assert.Equal(one, Location(tracks[0]));
+            Assert.Equal(two, Location(tracks[1]));
         }
 
         [Fact]
         public void iTunesAloneGetsTheDeviceFileAndCopyOnlyLeavesiTunesAlone()
         {
-            using (TestDevice device = TestDevice.iPod())
-            {
-                MusicLibrary library = device.Load();
-                Track one = library.PlaylistList[0].trackList[0];
-                string destination = Directory.CreateDirectory(Path.Combine(device.Root, "Music")).FullName;
+            Track one = library.PlaylistList[0].trackList[0];
 
-                library.transferTracks(new List<Track> { one }, Settings(destination, false, true), true);
-                Assert.Equal(@"E:\iPod_Control\Music\F00\ONE.mp3", Location(one));
-                Assert.False(one.copied);
-                Assert.Empty(Directory.GetFileSystemEntries(destination));
+            library.transferTracks(new List<Track> { one }, Settings(false, true), true);
+            Assert.Equal(@"E:\iPod_Control\Music\F00\ONE.mp3", Location(one));
+            Assert.False(one.copied);
+            Assert.Empty(Directory.GetFileSystemEntries(destination));
 
-                one.iTrack = null;
-                library.transferTracks(new List<Track> { one }, Settings(destination, true, false), true);
-                Assert.True(File.Exists(Path.Combine(destination, "Artist A", "Album X", "01 - One.mp3")));
-                Assert.Null(one.iTrack);
-            }
+            one.iTrack = null;
+            library.transferTracks(new List<Track> { one }, Settings(true, false), true);
+            Assert.True(File.Exists(Path.Combine(destination, "Artist A", "Album X", "01 - One.mp3")));
+            Assert.Null(one.iTrack);
         }
 
         [Fact]
         public void NamesTheFileFromTheChosenFieldsWithoutFolders()
         {
-            using (TestDevice device = TestDevice.iPod())
-            {
-                MusicLibrary library = device.Load();
-                Track acdc = library.PlaylistList[0].trackList[2];
-                string destination = Directory.CreateDirectory(Path.Combine(device.Root, "Music")).FullName;
-                TransferSettings settings = Settings(destination, true, false);
-                settings.createDirectories = false;
-                settings.fileNameFields = new FileNameFields(true, true, true, true);
+            TransferSettings settings = Settings(true, false);
+            settings.createDirectories = false;
+            settings.fileNameFields = new FileNameFields(true, true, true, true);
 
-                library.transferTracks(new List<Track> { acdc }, settings, true);
+            library.transferTracks(library.PlaylistList[0].trackList.GetRange(2, 1), settings, true);
 
-                Assert.Equal(new[] { Path.Combine(destination, "03 - Artist B - Album Y - AC_DC.mp3") }, Directory.GetFileSystemEntries(destination));
-            }
+            Assert.Equal(new[] { Path.Combine(destination, "03 - Artist B - Album Y - AC_DC.mp3") }, Directory.GetFileSystemEntries(destination));
         }
 
         [Fact]
         public void ADuplicateIsSkippedWhenWarnedOfAndOverwrittenOtherwise()
         {
-            using (TestDevice device = TestDevice.iPod())
-            {
-                MusicLibrary library = device.Load();
-                List<Track> tracks = library.PlaylistList[0].trackList.GetRange(0, 1);
-                string destination = Directory.CreateDirectory(Path.Combine(device.Root, "Music")).FullName;
-                string target = Path.Combine(destination, "Artist A", "Album X", "01 - One.mp3");
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.WriteAllText(target, "old");
+            List<Track> tracks = library.PlaylistList[0].trackList.GetRange(0, 1);
+            string target = Path.Combine(destination, "Artist A", "Album X", "01 - One.mp3");
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.WriteAllText(target, "old");
 
-                Assert.Equal(new[] { "01 - One.mp3" }, library.transferTracks(tracks, Settings(destination, true, true), true));
-                Assert.Equal("old", File.ReadAllText(target));
-                Assert.False(tracks[0].copied);
-                Assert.Null(tracks[0].iTrack);
+            Assert.Equal(new[] { "01 - One.mp3" }, library.transferTracks(tracks, Settings(true, true), true));
+            Assert.Equal("old", File.ReadAllText(target));
+            Assert.False(tracks[0].copied);
+            Assert.Null(tracks[0].iTrack);
 
-                Assert.Empty(library.transferTracks(tracks, Settings(destination, true, true), false));
-                Assert.Equal("one", File.ReadAllText(target));
-            }
+            Assert.Empty(library.transferTracks(tracks, Settings(true, true), false));
+            Assert.Equal("one", File.ReadAllText(target));
         }
     }
 }
