@@ -233,11 +233,7 @@ namespace PodLift
                         duplicates.Add(Path.GetFileName(file));
                         continue;
                     }
-                    using (iFileStream source = new iFileStream(track.path, idev, FileAccess.Read, FileShare.Read))
-                    using (FileStream target = new FileStream(file, FileMode.Create))
-                    {
-                        source.CopyTo(target);
-                    }
+                    copyFromDevice(track.path, idev, file);
                     track.copied = true;
                 }
                 if (settings.addToiTunes)
@@ -246,6 +242,15 @@ namespace PodLift
                 }
             }
             return duplicates;
+        }
+
+        private static void copyFromDevice(string devicePath, iDevice idev, string file)
+        {
+            using (iFileStream source = new iFileStream(devicePath, idev, FileAccess.Read, FileShare.Read))
+            using (FileStream target = new FileStream(file, FileMode.Create))
+            {
+                source.CopyTo(target);
+            }
         }
 
         /// <summary>
@@ -979,10 +984,12 @@ namespace PodLift
                     }
                 }
                 //the device's files aren't on a drive, so SQLite reads local copies
-                string libraryFile = copyToTempFile(dbpath + iphone_sqlLite_libraryfile, idev);
-                string locationsFile = copyToTempFile(dbpath + iphone_sqlLite_locationsfile, idev);
+                string libraryFile = Path.GetTempFileName();
+                string locationsFile = Path.GetTempFileName();
                 try
                 {
+                    copyFromDevice(dbpath + iphone_sqlLite_libraryfile, idev, libraryFile);
+                    copyFromDevice(dbpath + iphone_sqlLite_locationsfile, idev, locationsFile);
                     using (SQLiteConnection connection = new SQLiteConnection(iphone_sqlLite_connection_string_base + libraryFile + iphone_sqlLite_connection_string_suffix))
                     {
                         connection.Open();
@@ -1002,17 +1009,6 @@ namespace PodLift
                     File.Delete(libraryFile);
                     File.Delete(locationsFile);
                 }
-            }
-
-            private static string copyToTempFile(string path, iDevice idev)
-            {
-                string tempFile = Path.GetTempFileName();
-                using (iFileStream source = new iFileStream(path, idev, FileAccess.Read, FileShare.Read))
-                using (FileStream target = new FileStream(tempFile, FileMode.Create))
-                {
-                    source.CopyTo(target);
-                }
-                return tempFile;
             }
 
             private static int? readInt(SQLiteDataReader reader, int column)
