@@ -140,17 +140,22 @@ namespace PodLift
             playlistList = new List<Playlist>();
             Playlist newPlaylist;
             iTunesDBFile iTunesDBStream = new iTunesDBFile(idev);
-            ipodName = iTunesDBStream.getiPodName();
+            try
+            {
+                ipodName = iTunesDBStream.getiPodName();
 
-            newPlaylist = iTunesDBStream.getMainLibrary();
-            playlistList.Add(newPlaylist);
-            for (int playlistCounter = 1; playlistCounter < iTunesDBStream.PlaylistCount; playlistCounter++)
-                {
-                newPlaylist = iTunesDBStream.readNextPlaylist(playlistList[0]);
+                newPlaylist = iTunesDBStream.getMainLibrary();
                 playlistList.Add(newPlaylist);
-                }
-
-            iTunesDBStream.Close();
+                for (int playlistCounter = 1; playlistCounter < iTunesDBStream.PlaylistCount; playlistCounter++)
+                    {
+                    newPlaylist = iTunesDBStream.readNextPlaylist(playlistList[0]);
+                    playlistList.Add(newPlaylist);
+                    }
+            }
+            finally
+            {
+                iTunesDBStream.Close();
+            }
         }
         
         private bool isIpodOrOldiPhone()
@@ -354,7 +359,15 @@ namespace PodLift
                     }
                 }
                 dbstream = new iFileStream(dbpath + ipod_dbname, idev, FileAccess.Read, FileShare.Read);
-                playlistCount = getPlaylistCount();
+                try
+                {
+                    playlistCount = getPlaylistCount();
+                }
+                catch
+                {
+                    dbstream.Close();
+                    throw;
+                }
             }
 
             public void Close()
@@ -373,8 +386,8 @@ namespace PodLift
             protected int readLEShort()
             {
                 int value = 0;
-                byte[] meaningless = new byte[4];
-                dbstream.Read(meaningless, 0, 4);
+                byte[] meaningless = new byte[2];
+                dbstream.Read(meaningless, 0, 2);
 
                 for (int decCount = 1; decCount >= 0; decCount--)
                 {
@@ -882,7 +895,7 @@ namespace PodLift
                 for (int trackCount = 0; trackCount < this.trackCount; trackCount++)
                 {
                          newTrack.trackID = readTrackID();
-                        itemPosition = mainLibrary.trackList.BinarySearch(newTrack, comp);
+                        itemPosition = mainLibrary.trackList.FindIndex(track => comp.Compare(track, newTrack) == 0);
 
                         if (itemPosition >= 0)
                         {

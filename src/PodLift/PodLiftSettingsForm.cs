@@ -57,12 +57,13 @@ namespace PodLift
 				settingsLoaded = false;
 			}else{
 				// load from file
+				StreamReader reader = null;
 				try{
 				// The nine lines read here must stay in the order saveButton_Click writes them:
 				// copy flag, add flag, destination, create-dirs flag, warn flag, then track,
 				// artist, album and title flags.
 				IsolatedStorageFileStream iStream = new IsolatedStorageFileStream(IPC_SETTINGS_FNAME,FileMode.Open,FileAccess.Read,FileShare.ReadWrite);
-				StreamReader reader = new StreamReader(iStream);
+				reader = new StreamReader(iStream);
 				copyFiles = bool.Parse(reader.ReadLine());
 				addToiTunes = bool.Parse(reader.ReadLine());
 				destination = reader.ReadLine();
@@ -78,6 +79,8 @@ namespace PodLift
 				updateControls();
 				settingsLoaded = true;
 				}catch{
+					if(reader != null) reader.Close();
+					iOrb.Close();
 					setDefaults();
 					settingsLoaded = false;
 				}

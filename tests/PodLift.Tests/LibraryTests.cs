@@ -28,6 +28,7 @@ namespace PodLift.Tests
                 Assert.Equal(2, two.TrackNum);
                 Assert.Equal("Artist A", two.Artist);
                 Assert.Equal("Album X", two.Album);
+                Assert.Equal(true, two.isGaplessAlbum);
             }
         }
 

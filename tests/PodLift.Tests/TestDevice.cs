@@ -46,7 +46,7 @@ namespace PodLift.Tests
 
         /// <summary>
         /// An iPod: an iTunesDB of tracks 10 "One" (F00/ONE.mp3), 11 "Two" (F01/TWO.m4a) and 12 "AC/DC"
-        /// (F00/THREE.mp3), the master playlist "Test iPod" and "Favourites" (12, 10); and their files
+        /// (F00/THREE.mp3), all of gapless albums, the master playlist "Test iPod" and "Favourites" (12, 10); and their files
         /// </summary>
         public static TestDevice iPod()
         {
@@ -88,7 +88,7 @@ namespace PodLift.Tests
 
         static byte[] Track(int id, int number, string title, string artist, string album, string path)
         {
-            return Chunk("mhit", 264, new[] { 12, 4, 16, id, 44, number },
+            return Chunk("mhit", 264, new[] { 12, 4, 16, id, 44, number, 258, 1 },
                 Mhod(1, title), Mhod(2, path), Mhod(3, album), Mhod(4, artist));
         }
 
