@@ -46,12 +46,12 @@ namespace PodLift
         protected const string iphone_jbroken_basepath = "\\User\\Media";
         protected const string itouch_old_jbroken = "var\\root\\media\\iTunes_Control\\iTunes\\";
         protected const string itouch_old_jbroken_basepath = "\\var\\root\\media";
-        protected const string iphone_sqlLite_dir = "iTunes Library.itlp\\";
-        protected const string iphone_sqlLite_libraryfile = "Library.itdb";
-        protected const string iphone_sqlLite_locationsfile = "Locations.itdb";
+        protected const string iphone_sqlite_dir = "iTunes Library.itlp\\";
+        protected const string iphone_sqlite_libraryfile = "Library.itdb";
+        protected const string iphone_sqlite_locationsfile = "Locations.itdb";
         protected const string ipod_dbname = "iTunesDB";
-        protected const string iphone_sqlLite_connection_string_base = "data source=\"";
-        protected const string iphone_sqlLite_connection_string_suffix = "\";read only=True";
+        protected const string iphone_sqlite_connection_string_base = "data source=\"";
+        protected const string iphone_sqlite_connection_string_suffix = "\";read only=True";
         protected const string EX_NO_IPOD_FOUND = "No iPod was found!";
         protected const string EX_DB_FORMAT_UNKNOWN = "iPod database format not recognized!";
         protected const string EX_TRACKNUM_OOR = "There are no more tracks to read!";
@@ -115,15 +115,15 @@ namespace PodLift
             string driveLetter = idev.DriveLetter;
             try
             {
-                libraryFileLocation = driveLetter + @":\iTunes_Control\iTunes\iTunes Library.itlp\Library.itdb";
+                libraryFileLocation = driveLetter + ":\\" + iphonedbpath + iphone_sqlite_dir + iphone_sqlite_libraryfile;
                 libraryFile = new iFileInfo(libraryFileLocation, idev);
                 if (!libraryFile.Exists)
                 {
-                    libraryFileLocation = driveLetter + @":\User\Media\iTunes_Control\iTunes\iTunes Library.itlp\Library.itdb";
+                    libraryFileLocation = driveLetter + ":\\" + iphonedbpath_jbroken + iphone_sqlite_dir + iphone_sqlite_libraryfile;
                     libraryFile = new iFileInfo(libraryFileLocation, idev);
                     if (!libraryFile.Exists)
                     {
-                        libraryFileLocation = driveLetter + @":\var\root\media\iTunes_Control\iTunes\iTunes Library.itlp\Library.itdb";
+                        libraryFileLocation = driveLetter + ":\\" + itouch_old_jbroken + iphone_sqlite_dir + iphone_sqlite_libraryfile;
                         libraryFile = new iFileInfo(libraryFileLocation, idev);
                     }
                 }
@@ -377,35 +377,35 @@ namespace PodLift
 
             protected string readHeaderID()
             {
-                byte[] meaningless = new byte[4];
-                dbstream.Read(meaningless, 0, 4);
+                byte[] buffer = new byte[4];
+                dbstream.Read(buffer, 0, 4);
 
-                return Encoding.Default.GetString(meaningless, 0, 4);
+                return Encoding.Default.GetString(buffer, 0, 4);
             }
 
             protected int readLEShort()
             {
                 int value = 0;
-                byte[] meaningless = new byte[2];
-                dbstream.Read(meaningless, 0, 2);
+                byte[] buffer = new byte[2];
+                dbstream.Read(buffer, 0, 2);
 
-                for (int decCount = 1; decCount >= 0; decCount--)
+                for (int byteIndex = 1; byteIndex >= 0; byteIndex--)
                 {
                     value *= 256;
-                    value += meaningless[decCount];
+                    value += buffer[byteIndex];
                 }
                 return value;
             }
             protected int readLEInt()
             {
                 int value = 0;
-                byte[] meaningless = new byte[4];
-                dbstream.Read(meaningless, 0, 4);
+                byte[] buffer = new byte[4];
+                dbstream.Read(buffer, 0, 4);
 
-                for (int decCount = 3; decCount >= 0; decCount--)
+                for (int byteIndex = 3; byteIndex >= 0; byteIndex--)
                 {
                     value *= 256;
-                    value += meaningless[decCount];
+                    value += buffer[byteIndex];
                 }
                 return value;
             }
@@ -413,13 +413,13 @@ namespace PodLift
             protected long readLELong()
             {
                 long value = 0;
-                byte[] meaningless = new byte[8];
-                dbstream.Read(meaningless, 0, 8);
+                byte[] buffer = new byte[8];
+                dbstream.Read(buffer, 0, 8);
 
-                for (int decCount = 7; decCount >= 0; decCount--)
+                for (int byteIndex = 7; byteIndex >= 0; byteIndex--)
                 {
                     value *= 256;
-                    value += meaningless[decCount];
+                    value += buffer[byteIndex];
                 }
                 return value;
             }
@@ -446,7 +446,6 @@ namespace PodLift
                 int memoryOffset = readLEInt() - 8;
 
                 dbstream.Seek(memoryOffset, SeekOrigin.Current);
-                long curPos = dbstream.Position;
 
                 if (readHeaderID() != "mhsd")
                 {
@@ -510,7 +509,7 @@ namespace PodLift
             public Track readTrack()
             {
 
-                int tempHeaderLength;
+                int headerLength;
                 //used to seek to next track
                 long totalTrackHeaderLength;
                 int subsections;
@@ -526,7 +525,7 @@ namespace PodLift
                 {
                     throw new Exception(EX_DB_FORMAT_UNKNOWN);
                 }
-                tempHeaderLength = readLEInt();
+                headerLength = readLEInt();
                 totalTrackHeaderLength = headerStart + readLEInt();
                 subsections = readLEInt();
                 newTrack.trackID = readLEInt();
@@ -576,7 +575,7 @@ namespace PodLift
                 newTrack.isGapless = (readLEShort() == 1);
                 newTrack.isGaplessAlbum = (readLEShort() == 1);
 
-                dbstream.Position = headerStart + tempHeaderLength;
+                dbstream.Position = headerStart + headerLength;
                 for (int subsection = 0; subsection < subsections; subsection++)
                     {
                         long sectionStart = dbstream.Position;
@@ -698,7 +697,6 @@ namespace PodLift
              
             protected int getPlaylistCount()
             {
-                int skipCounter = 0;
                 int skipLength = 0;
                 int playlistCount = 0;
                 int tempOffset = 0;
@@ -712,7 +710,7 @@ namespace PodLift
                 }
                 skipLength = readLEInt() - 8;
                 dbstream.Seek(skipLength, SeekOrigin.Current);
-                int skipCounter2 = 0;
+                int mhsdType = 0;
                 do
                 {
                     string nextHeader;
@@ -723,8 +721,8 @@ namespace PodLift
 
                     skipLength = readLEInt() - 16;
                     tempOffset = readLEInt() - 16;
-                    skipCounter2 = readLEInt();
-                    if (skipCounter2 != 2)
+                    mhsdType = readLEInt();
+                    if (mhsdType != 2)
                     {
                         if (tempOffset <= 0)
                         {
@@ -734,7 +732,7 @@ namespace PodLift
                     }
                     foundHeader = nextHeader;
 
-                } while (skipCounter2 != 2);
+                } while (mhsdType != 2);
 
                 dbstream.Seek(skipLength, SeekOrigin.Current);
 
@@ -765,7 +763,7 @@ namespace PodLift
                 }
                 int skipLength = readLEInt() - 8;
                 dbstream.Seek(skipLength, SeekOrigin.Current);
-                int skipCounter2;
+                int mhsdType;
                 int tempOffset;
                 do
                 {
@@ -776,8 +774,8 @@ namespace PodLift
                    
                     skipLength = readLEInt() -16;
                     tempOffset = readLEInt()-16;
-                    skipCounter2 = readLEInt();
-                    if (skipCounter2 != 2)
+                    mhsdType = readLEInt();
+                    if (mhsdType != 2)
                     {
                         if (tempOffset <= 0)
                         {
@@ -786,7 +784,7 @@ namespace PodLift
                         dbstream.Seek(tempOffset, SeekOrigin.Current);
                     }
                     
-                } while (skipCounter2 != 2);
+                } while (mhsdType != 2);
                 
                 dbstream.Seek(skipLength, SeekOrigin.Current);
                 if (readHeaderID() != "mhlp")
@@ -880,7 +878,6 @@ namespace PodLift
             {
                 List<Track> newTrackList = new List<Track>();
                 Playlist newPlaylist = new Playlist();
-                Track TargetTrack;
                 int itemPosition;
 
                 //here we're comparing this to our main library playlist's tracklist
@@ -899,8 +896,7 @@ namespace PodLift
 
                         if (itemPosition >= 0)
                         {
-                            TargetTrack = mainLibrary.trackList[itemPosition];
-                            newTrackList.Add(TargetTrack);
+                            newTrackList.Add(mainLibrary.trackList[itemPosition]);
                         }
                 }
 
@@ -912,7 +908,6 @@ namespace PodLift
 
             public Playlist getMainLibrary()
             {
-                Track newTrack;
                 List<Track> newTrackList = new List<Track>();
                 Playlist newPlaylist = new Playlist();
 
@@ -926,15 +921,14 @@ namespace PodLift
                         throw new Exception(EX_DB_FORMAT_UNKNOWN);
                     }
 
-                    if (info.type == 1 || info.type == 1 + 5)
+                    if (info.type == 1 || info.type == 6)
                     {
                         dbstream.Seek(info.offset + info.headerLength, SeekOrigin.Begin);
                         mhltInfo trackListing = getmhltInfo();
                         dbstream.Seek(trackListing.headerLength, SeekOrigin.Current);
                         for (int tracksFound = 0; tracksFound < trackListing.trackCount; tracksFound++)
                         {
-                            newTrack = readTrack();
-                            newTrackList.Add(newTrack);
+                            newTrackList.Add(readTrack());
                         }
                     }
                     dbstream.Seek(info.offset + info.totalLength, SeekOrigin.Begin);
@@ -985,14 +979,14 @@ namespace PodLift
             protected iPhoneSQLiteDBLoader(iDevice idev, string genreAndKindColumns, string genreAndKindJoins)
             {
                 string devicebasepath = "";
-                string dbpath = idev.DriveLetter + ":\\" + iphonedbpath + iphone_sqlLite_dir;
-                if (!new iFileInfo(dbpath + iphone_sqlLite_libraryfile, idev).Exists)
+                string dbpath = idev.DriveLetter + ":\\" + iphonedbpath + iphone_sqlite_dir;
+                if (!new iFileInfo(dbpath + iphone_sqlite_libraryfile, idev).Exists)
                 {
-                    dbpath = idev.DriveLetter + ":\\" + iphonedbpath_jbroken + iphone_sqlLite_dir;
+                    dbpath = idev.DriveLetter + ":\\" + iphonedbpath_jbroken + iphone_sqlite_dir;
                     devicebasepath = iphone_jbroken_basepath;
-                    if (!new iFileInfo(dbpath + iphone_sqlLite_libraryfile, idev).Exists)
+                    if (!new iFileInfo(dbpath + iphone_sqlite_libraryfile, idev).Exists)
                     {
-                        dbpath = idev.DriveLetter + ":\\" + itouch_old_jbroken + iphone_sqlLite_dir;
+                        dbpath = idev.DriveLetter + ":\\" + itouch_old_jbroken + iphone_sqlite_dir;
                         devicebasepath = itouch_old_jbroken_basepath;
                     }
                 }
@@ -1001,9 +995,9 @@ namespace PodLift
                 string locationsFile = Path.GetTempFileName();
                 try
                 {
-                    copyFromDevice(dbpath + iphone_sqlLite_libraryfile, idev, libraryFile);
-                    copyFromDevice(dbpath + iphone_sqlLite_locationsfile, idev, locationsFile);
-                    using (SQLiteConnection connection = new SQLiteConnection(iphone_sqlLite_connection_string_base + libraryFile + iphone_sqlLite_connection_string_suffix))
+                    copyFromDevice(dbpath + iphone_sqlite_libraryfile, idev, libraryFile);
+                    copyFromDevice(dbpath + iphone_sqlite_locationsfile, idev, locationsFile);
+                    using (SQLiteConnection connection = new SQLiteConnection(iphone_sqlite_connection_string_base + libraryFile + iphone_sqlite_connection_string_suffix))
                     {
                         connection.Open();
                         using (SQLiteCommand attach = new SQLiteCommand("ATTACH DATABASE @locations AS loc", connection))
