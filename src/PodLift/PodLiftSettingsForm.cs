@@ -49,11 +49,11 @@ namespace PodLift
 			VisibleChanged += new EventHandler(resetControls);
 			// Per-user, per-assembly and per-domain store. saveButton_Click opens the same scope,
 			// so both must change together.
-			IsolatedStorageFile iOrb = IsolatedStorageFile.GetStore(IsolatedStorageScope.Assembly | IsolatedStorageScope.Domain | IsolatedStorageScope.User,null,null);
-			if(iOrb.GetFileNames(IPC_SETTINGS_FNAME).Length == 0){
+			IsolatedStorageFile store = IsolatedStorageFile.GetStore(IsolatedStorageScope.Assembly | IsolatedStorageScope.Domain | IsolatedStorageScope.User,null,null);
+			if(store.GetFileNames(IPC_SETTINGS_FNAME).Length == 0){
 				// setDefaults writes to the controls, so InitializeComponent has to run first.
 				setDefaults();
-				iOrb.Close();
+				store.Close();
 				settingsLoaded = false;
 			}else{
 				// load from file
@@ -69,18 +69,18 @@ namespace PodLift
 				destination = reader.ReadLine();
 				createDirectories = bool.Parse(reader.ReadLine());
 				warnDuplicates = bool.Parse(reader.ReadLine());
-				bool tf= bool.Parse(reader.ReadLine());
-				bool af = bool.Parse(reader.ReadLine());
-				bool alf = bool.Parse(reader.ReadLine());
-				bool tif = bool.Parse(reader.ReadLine());
-				fnameFields = new FileNameFields(tf,af,alf,tif);
+				bool trackNum = bool.Parse(reader.ReadLine());
+				bool artist = bool.Parse(reader.ReadLine());
+				bool album = bool.Parse(reader.ReadLine());
+				bool title = bool.Parse(reader.ReadLine());
+				fnameFields = new FileNameFields(trackNum,artist,album,title);
 				reader.Close();
-				iOrb.Close();
+				store.Close();
 				updateControls();
 				settingsLoaded = true;
 				}catch{
 					if(reader != null) reader.Close();
-					iOrb.Close();
+					store.Close();
 					setDefaults();
 					settingsLoaded = false;
 				}
@@ -315,7 +315,7 @@ namespace PodLift
 				copyFiles = false;
 			}
 			fnameFields = new FileNameFields(fnTrackCheck.Checked, fnArtistCheck.Checked, fnAlbumCheck.Checked, fnTitleCheck.Checked);
-			IsolatedStorageFile iOrb = IsolatedStorageFile.GetStore(IsolatedStorageScope.Assembly | IsolatedStorageScope.Domain | IsolatedStorageScope.User,null,null);			
+			IsolatedStorageFile store = IsolatedStorageFile.GetStore(IsolatedStorageScope.Assembly | IsolatedStorageScope.Domain | IsolatedStorageScope.User,null,null);			
 			IsolatedStorageFileStream iStream = new IsolatedStorageFileStream(IPC_SETTINGS_FNAME,FileMode.OpenOrCreate,FileAccess.Write,FileShare.Read);
 			StreamWriter writer = new StreamWriter(iStream);
 			writer.WriteLine(copyFiles.ToString());
@@ -328,7 +328,7 @@ namespace PodLift
 			writer.WriteLine(fnameFields.Album.ToString());
 			writer.WriteLine(fnameFields.Title.ToString());
 			writer.Close();
-			iOrb.Close();
+			store.Close();
 			Close();
 		}
 		private void resetControls(object sender, EventArgs e){
